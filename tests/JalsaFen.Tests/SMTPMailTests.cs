@@ -19,10 +19,14 @@ public class Testipalvelin : MessageStore
     public List<string> Saadut = new();
     public string Kayttaja;
     public bool Suojattu;
-    public int Portti = VapaaPortti();
+    public int Portti;
 
     public Testipalvelin(bool bTunnus = false, bool bTls = false)
     {
+        var kuuntelija = new TcpListener(IPAddress.Loopback, 0);
+        kuuntelija.Start();
+        Portti = ((IPEndPoint)kuuntelija.LocalEndpoint).Port;
+        kuuntelija.Stop();
         var provider = new SmtpServer.ComponentModel.ServiceProvider();
         provider.Add(this);
         provider.Add(new DelegatingUserAuthenticator((sKayttaja, sSalasana) => sKayttaja == "kalle" && sSalasana == "salainen"));
@@ -34,15 +38,6 @@ public class Testipalvelin : MessageStore
             if (bTls)
                 b.Certificate(new CertificateRequest("CN=localhost", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1)));
         }).Build(), provider).StartAsync(CancellationToken.None);
-    }
-
-    public static int VapaaPortti()
-    {
-        var kuuntelija = new TcpListener(IPAddress.Loopback, 0);
-        kuuntelija.Start();
-        int iPortti = ((IPEndPoint)kuuntelija.LocalEndpoint).Port;
-        kuuntelija.Stop();
-        return iPortti;
     }
 
     public SMTPMail UusiMail()
@@ -131,7 +126,7 @@ public class SMTPMailTests
         SMTPMail mail = new SMTPMail { LahettajanEmail = "l@x.fi" };
         Assert.False(mail.Laheta("eka@x.fi", "a", "b"));
         mail.Palvelin = "127.0.0.1";
-        mail.Portti = Testipalvelin.VapaaPortti();
+        mail.Portti = 1; // nothing listens there
         Assert.False(mail.Laheta("toka@x.fi", "a", "b"));
         Assert.NotEqual("", mail.ViimeisinVirhe);
         Assert.StartsWith("eka@x.fi : Exception: ", mail.Virhelista[0]);
