@@ -64,7 +64,7 @@ namespace JalsaFen
         public bool Laheta(string vastaanottaja, string aihe, string viesti)
         {
             bool bSend = false;
-            MailMessage msg = new MailMessage();
+            using MailMessage msg = new MailMessage();
             msg.From = new MailAddress(sOmaSahkopostiosoite);
             msg.To.Add(vastaanottaja);
             msg.Subject = aihe;

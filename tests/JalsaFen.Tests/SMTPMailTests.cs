@@ -70,13 +70,15 @@ public class SMTPMailTests
     {
         var p = new Testipalvelin();
         SMTPMail mail = p.UusiMail();
+        string sTiedosto = "";
         foreach (string s in new[] { "eka", "toka" })
         {
-            string sTiedosto = Path.GetTempFileName();
+            sTiedosto = Path.GetTempFileName();
             File.WriteAllText(sTiedosto, s);
             mail.LisaaLiite(sTiedosto);
         }
         Assert.True(mail.Laheta("s@x.fi", "a", "b"));
+        File.Open(sTiedosto, FileMode.Open, FileAccess.Read, FileShare.None).Dispose(); // closed after sending
         mail.TyhjennaLiitteet();
         Assert.True(mail.Laheta("s@x.fi", "a", "b"));
         Assert.Contains("ZWth", p.Saadut[0]); // "eka" in base64
