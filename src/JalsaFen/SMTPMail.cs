@@ -80,8 +80,7 @@ namespace JalsaFen
 
             while (bSend == false)
             {
-                TimeSpan ts = (DateTime.Now - dEdellinenLahetetty);
-                if (ts.TotalMilliseconds > iLahetysvali)
+                if ((DateTime.Now - dEdellinenLahetetty).TotalMilliseconds > iLahetysvali)
                     bSend = true;
             }
             dEdellinenLahetetty = DateTime.Now;
